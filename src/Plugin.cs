@@ -4,7 +4,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using GaldeMex.Patches;
+using static GaldeMex.Patches;
 
 namespace GaldeMex
 {
