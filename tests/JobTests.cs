@@ -55,6 +55,8 @@ namespace GaldeMex.Tests
             Assert.True(full > 20f, $"turn {full}");
             Assert.True(World.ItemSync.position.x < 0.1f, "toward the centre: " + World.ItemSync.position);
             Assert.True((World.ItemSync.rotation * Vector3.forward - Vector3.forward).magnitude > 0.05f);
+            // Rolled, so the game's hold up was turned too: the item's right side leaves the horizontal.
+            Assert.True(Math.Abs((item.transform.rotation * new Vector3(1f, 0f, 0f)).y) > 0.1f);
             Settle();
             Assert.True(Turn(item) < 0.5f);
             Assert.True((World.ItemSync.position - rest).magnitude < 0.001f);
