@@ -171,11 +171,7 @@ namespace UnityEngine
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         // Positions are kept in world space, so worldPositionStays needs no work here.
         public void SetParent(Transform parent, bool worldPositionStays)
