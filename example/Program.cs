@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -41,9 +40,9 @@ namespace GaldeMex.Example
             {
                 case "hold":
                     string Opt(string name) => a.Skip(2).FirstOrDefault(o => o.StartsWith(name + "="))?.Substring(name.Length + 1);
-                    var size = Opt("size");
+                    string size = Opt("size"), com = Opt("com");
                     _world.Hold(a[1], size != null ? Vec(size) : (Vector3?)null, Opt("ui"),
-                        Opt("com") != null ? Vec(Opt("com")) : Vector3.zero, Opt("with"),
+                        com != null ? Vec(com) : Vector3.zero, Opt("with"),
                         a.Contains("primary"), a.Contains("righthand"));
                     break;
                 case "drop":
@@ -66,9 +65,8 @@ namespace GaldeMex.Example
                     Console.WriteLine($"{a[1]}.{a[2]} = {entry.GetSerializedValue()}");
                     break;
                 case "prompts":
-                    // A row is a text on the bar itself; only active rows are found.
-                    foreach (var row in _world.Gui.GetComponentsInChildren<TextMeshProUGUI>().Where(t => t.transform.parent == _world.Gui.transform))
-                        Console.WriteLine($"{row.name}: " + string.Join(" | ", row.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text)));
+                    foreach (var row in _world.PromptRows())
+                        Console.WriteLine($"{row.Key}: " + string.Join(" | ", row.Value));
                     break;
                 default:
                     throw new ArgumentException("неизвестная команда. " + Help);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -115,8 +116,18 @@ namespace GaldeMex.Example
         public bool LeftHandJoined(Item item) =>
             LeftHand.GetComponents<FixedJoint>().Any(j => item && j.connectedBody == item.rig);
 
-        public int IgnoredPairs(Item item) =>
-            !item ? 0 : item.GetComponentsInChildren<Collider>(true)
-                .Sum(c => Character.GetComponentsInChildren<Collider>(true).Count(b => Physics.GetIgnoreCollision(c, b)));
+        public int IgnoredPairs(Item item)
+        {
+            if (!item) return 0;
+            var body = Character.GetComponentsInChildren<Collider>(true);
+            return item.GetComponentsInChildren<Collider>(true).Sum(c => body.Count(b => Physics.GetIgnoreCollision(c, b)));
+        }
+
+        /// <summary>
+        /// Texts of each active row of the prompt bar, by row name: a row is a text on the bar itself.
+        /// </summary>
+        public Dictionary<string, string[]> PromptRows() =>
+            Gui.GetComponentsInChildren<TextMeshProUGUI>().Where(t => t.transform.parent == Gui.transform)
+                .ToDictionary(t => t.name, t => t.GetComponentsInChildren<TextMeshProUGUI>().Select(x => x.text).ToArray());
     }
 }

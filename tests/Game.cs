@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using GaldeMex.Example;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -40,14 +39,11 @@ namespace GaldeMex.Tests
 
         internal static void Set(string section, string key, string value) => World.Plugin.Config[section, key].SetSerializedValue(value);
 
-        // Angle in degrees between the held item's forward and the look direction.
-        internal static float Turn(Item item) =>
-            Mathf.Min(180f, (float)(Math.Acos(Math.Min(1.0, Vector3.Dot(item.transform.rotation * Vector3.forward, Vector3.forward))) * 180.0 / Math.PI));
+        // Angle in degrees between two unit vectors.
+        internal static float Angle(Vector3 a, Vector3 b) => (float)(Math.Acos(Math.Min(1.0, Vector3.Dot(a, b))) * 180.0 / Math.PI);
 
-        // Texts of each active prompt row, by row name.
-        internal static System.Collections.Generic.Dictionary<string, string[]> Rows() =>
-            World.Gui.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Where(t => t.transform.parent == World.Gui.transform)
-                .ToDictionary(t => t.name, t => t.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(x => x.text).ToArray());
+        // Angle between the held item's forward and the look direction.
+        internal static float Turn(Item item) => Angle(item.transform.rotation * Vector3.forward, Vector3.forward);
 
         internal static Item Press(string name, Vector3? size = null, ButtonControl button = null, string with = null, Vector3 com = default)
         {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using Xunit;
 using static GaldeMex.Tests.Game;
@@ -79,7 +78,7 @@ namespace GaldeMex.Tests
             {
                 World.Step(Frame);
                 var now = item.transform.rotation * Vector3.forward;
-                max = Math.Max(max, (float)(Math.Acos(Math.Min(1.0, Vector3.Dot(now, last))) * 180.0 / Math.PI));
+                max = Math.Max(max, Angle(now, last));
                 last = now;
             }
             return max;
@@ -175,16 +174,16 @@ namespace GaldeMex.Tests
         {
             World.Hold("Knife", new Vector3(0.3f, 0.03f, 0.02f));
             World.Step(0.1f);
-            var rows = Rows();
+            var rows = World.PromptRows();
             Assert.Equal(new[] { "осмотр", "<sprite name=\"F\">" }, rows["ItemInspectPrompt"]);
             Assert.Equal(new[] { "взмах", "<sprite name=\"leftButton\">" }, rows["ItemSwingPrompt"]);
             World.Hold("Idol", new Vector3(0.5f, 0.5f, 0.5f));
             World.Step(0.1f);
-            Assert.False(Rows().ContainsKey("ItemSwingPrompt"));
+            Assert.False(World.PromptRows().ContainsKey("ItemSwingPrompt"));
             Set("Prompt", "ShowPrompt", "false");
             World.Step(0.1f);
-            Assert.False(Rows().ContainsKey("ItemInspectPrompt"));
-            Assert.True(Rows().ContainsKey("Drop"));
+            Assert.False(World.PromptRows().ContainsKey("ItemInspectPrompt"));
+            Assert.True(World.PromptRows().ContainsKey("Drop"));
         }
 
         [Fact]
@@ -197,7 +196,7 @@ namespace GaldeMex.Tests
             Key(InputKey.G).Press();
             World.Step(Frame);
             Assert.True(Plugin.Active);
-            Assert.Contains("<sprite name=\"G\">", Rows()["ItemInspectPrompt"]);
+            Assert.Contains("<sprite name=\"G\">", World.PromptRows()["ItemInspectPrompt"]);
             Settle();
             Set("General", "InspectKey", "Mouse2");
             UnityEngine.InputSystem.Mouse.current.middleButton.Press();
