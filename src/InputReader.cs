@@ -45,6 +45,12 @@ namespace GaldeMex {
             { "RightCtrl", KeyCode.RightControl },
             { "Mouse3", KeyCode.Mouse2 }, { "Mouse4", KeyCode.Mouse3 }, { "Mouse5", KeyCode.Mouse4 },
             { "Backquote", KeyCode.BackQuote },
+            { "LAlt", KeyCode.LeftAlt }, { "RAlt", KeyCode.RightAlt }, { "LCtrl", KeyCode.LeftControl },
+            { "RCtrl", KeyCode.RightControl }, { "LShift", KeyCode.LeftShift }, { "RShift", KeyCode.RightShift },
+            { "Tilde", KeyCode.BackQuote }, { "Ё", KeyCode.BackQuote }, { "Enter", KeyCode.Return },
+            { "LeftMeta", KeyCode.LeftCommand }, { "RightMeta", KeyCode.RightCommand },
+            { "MiddleMouse", KeyCode.Mouse2 }, { "MMB", KeyCode.Mouse2 },
+            { "MouseBack", KeyCode.Mouse3 }, { "MouseForward", KeyCode.Mouse4 },
         };
 
         // Какая иконка из игровых будет внутри текста рядом с именем клавиши (TMP-спрайты)
@@ -134,8 +140,10 @@ namespace GaldeMex {
                 // This falls back to F only when no variant parsed.
                 if (_keyControls.Count == 0) _keyControls.Add(Enum.Parse(keyType, "F"));
             }
-            // Старый Input Manager: по алиасу или по имени KeyCode, иначе F
-            if (!LegacyAliases.TryGetValue(keyName, out _legacy) && !Enum.TryParse(keyName, true, out _legacy))
+            // Старый Input Manager: по алиасу или по имени KeyCode (Digit1 → Alpha1, Numpad5 → Keypad5), иначе F
+            var legacyName = keyName.StartsWith("Digit", StringComparison.OrdinalIgnoreCase) ? "Alpha" + keyName.Substring(5)
+                : keyName.StartsWith("Numpad", StringComparison.OrdinalIgnoreCase) ? "Keypad" + keyName.Substring(6) : keyName;
+            if (!LegacyAliases.TryGetValue(keyName, out _legacy) && !Enum.TryParse(legacyName, true, out _legacy))
                 _legacy = KeyCode.F;
         }
 

@@ -189,9 +189,10 @@ namespace GaldeMex
         {
             if (_failed) return;
             _failed = true;
-            // Only the inspect row is destroyed; the swing row and spacer remain, but Update no
-            // longer runs once _failed is set.
+            // Update no longer runs once _failed is set, so all three objects go now.
             if (_row != null) UnityEngine.Object.Destroy(_row);
+            if (_swingRow != null) UnityEngine.Object.Destroy(_swingRow);
+            if (_spacer != null) UnityEngine.Object.Destroy(_spacer);
             Plugin.Error("Подсказка «осмотр» отключена из-за ошибки: " + e);
         }
     }
