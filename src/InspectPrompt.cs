@@ -84,7 +84,7 @@ namespace GaldeMex
             // is what appears and disappears.
             if (_throwRow != null && !ReferenceEquals(src, drop) && _throwRow.transform.parent != null
                 && ReferenceEquals(_throwRow.transform.parent.parent, src.transform.parent))
-                _throwRow = ((Component)_throwRow.transform.parent).gameObject;
+                _throwRow = _throwRow.transform.parent.gameObject;
 
             // The spacer is built after _row because it is placed at _row's sibling index.
             MakeSpacer(src);
@@ -97,7 +97,7 @@ namespace GaldeMex
             foreach (var ic in _row.GetComponentsInChildren(iconType, true))
             {
                 // The "hold" indicator of InputIcon is hidden; inspect is a press, not a hold.
-                var hold = HarmonyLib.AccessTools.Field(iconType, "hold")?.GetValue(ic) as GameObject;
+                var hold = AccessTools.Field(iconType, "hold")?.GetValue(ic) as GameObject;
                 if (hold != null) hold.SetActive(false);
                 var go = ic.gameObject;
                 // InputIcon перезаписывал бы иконку своей — удаляем его и ставим свою клавишу

@@ -18,7 +18,7 @@ namespace GaldeMex
             Plugin.Active = false;
             if (_failed) return;
             _failed = true;
-            Plugin.Error($"{"Item Inspect"}: ошибка в патче (дальнейшие не логируются):\n{e}");
+            Plugin.Error($"{Plugin.Name}: ошибка в патче (дальнейшие не логируются):\n{e}");
         }
 
         // Патч действует только на локального персонажа с осматриваемым предметом в руке.

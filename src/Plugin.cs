@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -15,7 +16,7 @@ namespace GaldeMex
         public const string Name = "Item Inspect";
         public const string Version = "1.1.0";
 
-        internal static new ManualLogSource Log;
+        internal static ManualLogSource Log;
 
         // --- Настройки ---
         private ConfigEntry<KeyCode> _key;
@@ -395,12 +396,12 @@ namespace GaldeMex
         private static Rigidbody _rig;
         private static Vector3 _savedCom;
         private static Behaviour[] _disabled = new Behaviour[0];
-        private static readonly System.Collections.Generic.List<(Collider, Collider)> _ignored
-            = new System.Collections.Generic.List<(Collider, Collider)>();
+        private static readonly List<(Collider, Collider)> _ignored
+            = new List<(Collider, Collider)>();
 
         private const float MinOffset = 0.02f;
         private const float TallOffset = 0.15f;
-        private static readonly System.Collections.Generic.HashSet<string> _logged = new System.Collections.Generic.HashSet<string>();
+        private static readonly HashSet<string> _logged = new HashSet<string>();
 
         public static void Begin(object character, object item)
         {
@@ -414,7 +415,7 @@ namespace GaldeMex
             var rig = Refs.ItemRig(item);
             if (rig == null) return;
 
-            var behaviours = new System.Collections.Generic.List<Behaviour>();
+            var behaviours = new List<Behaviour>();
             foreach (var mb in ((Component)item).GetComponents<Behaviour>())
                 if (mb != null && mb.enabled && mb.GetType().Name == "CenterOfMass") behaviours.Add(mb);
 
@@ -554,7 +555,7 @@ namespace GaldeMex
         internal static InspectAnim ByName(string name)
         {
             foreach (var a in All)
-                if (string.Equals(a.Name, name, System.StringComparison.OrdinalIgnoreCase)) return a;
+                if (string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)) return a;
             return null;
         }
 
