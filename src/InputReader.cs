@@ -86,8 +86,8 @@ namespace GaldeMex {
         }
 
         readonly string _mouseButton;
-        readonly PropertyInfo _keyboard, _keys, _mouse;
-        readonly List<object> _keyControls = new();
+        readonly PropertyInfo _keyboard, _keyIndexer, _mouse;
+        readonly List<object> _keys = new();
         readonly Dictionary<string, PropertyInfo> _props = new();
         readonly KeyCode _legacy;
 
@@ -123,22 +123,22 @@ namespace GaldeMex {
             var mouse = AccessTools.TypeByName("UnityEngine.InputSystem.Mouse");
             _mouse = mouse?.GetProperty("current", BindingFlags.Public | BindingFlags.Static);
 
-            // A mouse alias leaves _keyboard and _keys null, so Read takes the mouse branch.
+            // A mouse alias leaves _keyboard and _keyIndexer null, so Read takes the mouse branch.
             if (MouseAliases.TryGetValue(keyName, out var button)) {
                 _mouseButton = button;
             } else if (kbType != null && keyType != null) {
                 _keyboard = kbType.GetProperty("current", BindingFlags.Public | BindingFlags.Static);
                 // The Keyboard indexer by Key is exposed as a property named "Item".
-                _keys = kbType.GetProperty("Item", new[] { keyType });
+                _keyIndexer = kbType.GetProperty("Item", new[] { keyType });
                 var names = KeyAliases.TryGetValue(keyName, out var variants) ? variants : new[] { keyName };
                 foreach (var n in names) {
                     // Parsing is case-insensitive. An unknown variant is logged and skipped.
-                    try { _keyControls.Add(Enum.Parse(keyType, n, true)); } catch {
+                    try { _keys.Add(Enum.Parse(keyType, n, true)); } catch {
                         Plugin.Error($"Неизвестная клавиша '{n}' — используется F");
                     }
                 }
                 // This falls back to F only when no variant parsed.
-                if (_keyControls.Count == 0) _keyControls.Add(Enum.Parse(keyType, "F"));
+                if (_keys.Count == 0) _keys.Add(Enum.Parse(keyType, "F"));
             }
             // Старый Input Manager: по алиасу или по имени KeyCode (Digit1 → Alpha1, Numpad5 → Keypad5), иначе F
             var legacyName = keyName.StartsWith("Digit", StringComparison.OrdinalIgnoreCase) ? "Alpha" + keyName.Substring(5)
@@ -167,13 +167,13 @@ namespace GaldeMex {
                     return Check(button, prop);
                 }
                 // Any variant counts, so "Alt" is held while either LeftAlt or RightAlt is.
-                if (_keyboard != null && _keys != null && _keyControls.Count > 0) {
+                if (_keyboard != null && _keyIndexer != null && _keys.Count > 0) {
                     var kb = _keyboard.GetValue(null);
                     // Unlike the mouse branch, a missing keyboard gives false without a legacy
                     // fallback.
                     if (kb == null) return false;
-                    foreach (var key in _keyControls)
-                        if (Check(_keys.GetValue(kb, new[] { key }), prop)) return true;
+                    foreach (var key in _keys)
+                        if (Check(_keyIndexer.GetValue(kb, new[] { key }), prop)) return true;
                     return false;
                 }
                 // This is reached when the Input System types are missing.

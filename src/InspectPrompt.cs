@@ -116,17 +116,17 @@ namespace GaldeMex
             if (_swingRow != null)
             {
                 var mouse = MouseTag();
-                var usedClickIcon = false;
+                var swingTextSet = false;
                 foreach (var c in _swingRow.GetComponentsInChildren<Component>(true))
                     if (c != null && IsText(c))
                     {
                         var t = GetText(c);
                         if (t != null && t.Contains("<sprite"))
                             c.GetType().GetProperty("text", typeof(string)).SetValue(c, mouse);
-                        else if (!usedClickIcon)
+                        else if (!swingTextSet)
                         {
                             c.GetType().GetProperty("text", typeof(string)).SetValue(c, Plugin.SwingPromptText.Value);
-                            usedClickIcon = true;
+                            swingTextSet = true;
                         }
                     }
                 // It starts hidden; Update decides when to show it.
