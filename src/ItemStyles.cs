@@ -58,8 +58,8 @@ namespace GaldeMex
                     return InspectAnim.ByName(style).Name;
                 }
             }
-            // Matching is by substring and in table order, so "pan" also matches "parasol"-free
-            // names like "panacea", and an earlier group shadows a later one: "bingbongplush"
+            // Matching is by substring and in table order, so "pan" also matches names like
+            // "panacea", and an earlier group shadows a later one: "bingbongplush"
             // reaches the Lift group before the plain "bingbong" in the Toss group.
             foreach (var rule in Rules)
                 foreach (var k in rule.Key)

@@ -10,7 +10,7 @@ using InputKey = UnityEngine.InputSystem.Key;
 namespace GaldeMex.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md, through the plugin as the host loads and plays it.
+    /// One test for each thing the plugin does, through the plugin as the host loads and plays it.
     /// </summary>
     public class JobTests : IDisposable
     {
@@ -26,7 +26,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J1_LoadWritesSettingsFindsGameAndPatches()
+        public void LoadWritesSettingsFindsGameAndPatches()
         {
             var cfg = File.ReadAllLines(Path.Combine("BepInEx", "config", "lanveno.iteminspect.cfg"));
             Assert.Equal(15, cfg.Count(l => l.Length > 0 && char.IsLetter(l[0]) && l.Contains(" = ")));
@@ -45,7 +45,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J2_InspectTurnsBringsCloserAndEasesBack()
+        public void InspectTurnsBringsCloserAndEasesBack()
         {
             var item = Press("Idol", new Vector3(0.5f, 0.5f, 0.5f));
             Key(InputKey.F).Release();
@@ -85,7 +85,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J3_LoopsWhileHeldAndBridgesOnSecondPress()
+        public void LoopsWhileHeldAndBridgesOnSecondPress()
         {
             var item = Press("Compass", new Vector3(0.1f, 0.1f, 0.02f));
             float loop = MaxStep(item, 12f);
@@ -103,7 +103,7 @@ namespace GaldeMex.Tests
                 .GetValue(World.Plugin))?.Name;
 
         [Fact]
-        public void J4_StyleByNameRuleOrSetting()
+        public void StyleByNameRuleOrSetting()
         {
             Press("Shovel", new Vector3(1.2f, 0.2f, 0.1f));
             Assert.Contains("Shovel: анимация Heavy (название содержит 'shovel')", Log.ToString());
@@ -119,7 +119,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J5_SmallItemFreesTheLeftHandAndGivesItBack()
+        public void SmallItemFreesTheLeftHandAndGivesItBack()
         {
             var item = Press("Compass", new Vector3(0.1f, 0.1f, 0.02f));
             World.Step(0.5f);
@@ -137,7 +137,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J6_SteadiesTheItemAndRestoresIt()
+        public void SteadiesTheItemAndRestoresIt()
         {
             var item = Press("Lantern", new Vector3(0.2f, 0.4f, 0.2f), with: "CenterOfMass", com: new Vector3(0f, 0.2f, 0f));
             var centre = item.GetComponent<CenterOfMass>();
@@ -154,7 +154,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J7_SwingOnClickAndAgainWhileHeld()
+        public void SwingOnClickAndAgainWhileHeld()
         {
             var knife = Press("Knife", new Vector3(0.3f, 0.03f, 0.02f), Left);
             Assert.True(Plugin.Active);
@@ -170,7 +170,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J8_PromptRows()
+        public void PromptRows()
         {
             World.Hold("Knife", new Vector3(0.3f, 0.03f, 0.02f));
             World.Step(0.1f);
@@ -187,7 +187,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J9_RebindTakesEffectAtOnce()
+        public void RebindTakesEffectAtOnce()
         {
             Set("General", "InspectKey", "G");
             Press("Idol", new Vector3(0.5f, 0.5f, 0.5f));
@@ -205,7 +205,7 @@ namespace GaldeMex.Tests
         }
 
         [Fact]
-        public void J10_StatesRefuseAndStop()
+        public void StatesRefuseAndStop()
         {
             var data = World.Character.data;
             var item = World.Hold("Idol", new Vector3(0.5f, 0.5f, 0.5f));
