@@ -40,14 +40,10 @@ namespace GaldeMex {
         /// Имена клавиш для старого Input Manager (KeyCode).
         /// </summary>
         static readonly Dictionary<string, KeyCode> LegacyAliases = new(StringComparer.OrdinalIgnoreCase) {
-            { "Alt", KeyCode.LeftAlt }, { "Ctrl", KeyCode.LeftControl }, { "Control", KeyCode.LeftControl },
-            { "Shift", KeyCode.LeftShift }, { "LeftCtrl", KeyCode.LeftControl },
+            { "LeftCtrl", KeyCode.LeftControl },
             { "RightCtrl", KeyCode.RightControl },
             { "Mouse3", KeyCode.Mouse2 }, { "Mouse4", KeyCode.Mouse3 }, { "Mouse5", KeyCode.Mouse4 },
-            { "Backquote", KeyCode.BackQuote },
-            { "LAlt", KeyCode.LeftAlt }, { "RAlt", KeyCode.RightAlt }, { "LCtrl", KeyCode.LeftControl },
-            { "RCtrl", KeyCode.RightControl }, { "LShift", KeyCode.LeftShift }, { "RShift", KeyCode.RightShift },
-            { "Tilde", KeyCode.BackQuote }, { "Ё", KeyCode.BackQuote }, { "Enter", KeyCode.Return },
+            { "Backquote", KeyCode.BackQuote }, { "Enter", KeyCode.Return },
             { "LeftMeta", KeyCode.LeftCommand }, { "RightMeta", KeyCode.RightCommand },
             { "MiddleMouse", KeyCode.Mouse2 }, { "MMB", KeyCode.Mouse2 },
             { "MouseBack", KeyCode.Mouse3 }, { "MouseForward", KeyCode.Mouse4 },
@@ -140,10 +136,12 @@ namespace GaldeMex {
                 // This falls back to F only when no variant parsed.
                 if (_keys.Count == 0) _keys.Add(Enum.Parse(keyType, "F"));
             }
-            // Старый Input Manager: по алиасу или по имени KeyCode (Digit1 → Alpha1, Numpad5 → Keypad5), иначе F
-            var legacyName = keyName.StartsWith("Digit", StringComparison.OrdinalIgnoreCase) ? "Alpha" + keyName.Substring(5)
-                : keyName.StartsWith("Numpad", StringComparison.OrdinalIgnoreCase) ? "Keypad" + keyName.Substring(6) : keyName;
-            if (!LegacyAliases.TryGetValue(keyName, out _legacy) && !Enum.TryParse(legacyName, true, out _legacy))
+            // Старый Input Manager: алиас клавиатуры даёт первый вариант (Alt → LeftAlt), затем по алиасу
+            // или по имени KeyCode (Digit1 → Alpha1, Numpad5 → Keypad5), иначе F
+            var inputName = KeyAliases.TryGetValue(keyName, out var aliased) ? aliased[0] : keyName;
+            var legacyName = inputName.StartsWith("Digit", StringComparison.OrdinalIgnoreCase) ? "Alpha" + inputName.Substring(5)
+                : inputName.StartsWith("Numpad", StringComparison.OrdinalIgnoreCase) ? "Keypad" + inputName.Substring(6) : inputName;
+            if (!LegacyAliases.TryGetValue(inputName, out _legacy) && !Enum.TryParse(legacyName, true, out _legacy))
                 _legacy = KeyCode.F;
         }
 
